@@ -1,0 +1,9 @@
+using System.Linq;
+
+namespace DataAccessLayer
+{
+    public interface IDal<T>
+    {
+        IQueryable<T> Search();
+    }
+}

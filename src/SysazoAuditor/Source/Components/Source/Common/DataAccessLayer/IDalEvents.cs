@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using ParserInterfaces;
+
+namespace DataAccessLayer
+{
+    public interface IDalEvents
+    {
+        void CreateRepository();
+        bool SaveData(IEnumerable<AuditEvent> events);
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataAccessLayer
+{
+    public class SampleTable
+    {
+        public string Name { get; set; }
+    }
+}

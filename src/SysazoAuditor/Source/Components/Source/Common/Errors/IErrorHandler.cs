@@ -1,0 +1,7 @@
+namespace Errors
+{
+    public interface IErrorHandler
+    {
+        void HandleError(string message);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Errors
+{
+    public class SysazoCustomException : Exception
+    {
+        public SysazoCustomException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}
