@@ -72,6 +72,13 @@ public class MoverTests : IDisposable
 
     FilesToDBMover Mover() => new FilesToDBMover(Source, db) { ComponentName = component, StopProcess = true };
 
+    // read while the mover may write it: under Mono a reader that shares only reading makes the mover's write truncate the file and fail
+    static string[] ReadShared(string file)
+    {
+        using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), System.Text.Encoding.Unicode))
+            return reader.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+    }
+
     static void WaitFor(Func<bool> condition)
     {
         for (int i = 0; i < 100 && !condition(); i++)
@@ -183,9 +190,9 @@ public class MoverTests : IDisposable
         Seed(Event(2, "alice", "Modified"), Event(1, "bob", "Renamed"));
 
         Mover().MoveData("Universal");
-        WaitFor(() => File.ReadAllLines(operationsFile).Contains("Renamed"));
+        WaitFor(() => ReadShared(operationsFile).Contains("Renamed"));
 
-        var operations = File.ReadAllLines(operationsFile, System.Text.Encoding.Unicode);
+        var operations = ReadShared(operationsFile);
         Assert.Contains("Renamed", operations);
         Assert.Single(operations, "Modified");
         Directory.Delete(ua, true);
