@@ -89,7 +89,7 @@ namespace DataMover
         {
             await Task.Delay(1);
 
-            double Interval = 2 * 60 * 60 * 1000;
+            double interval = 2 * 60 * 60 * 1000;
             try
             {
                 var opFilePath = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\UA" + "\\UAOperations.txt";
@@ -101,10 +101,10 @@ namespace DataMover
                         operationsList = File.ReadAllLines(opFilePath).ToList();
                     }
                     IDal<SampleTable> dal = new OperationDal(ConnectionStringBuilder.BuildWithDatabase(DestinationDB));
-                    var tempData = dal.Search().Distinct().Select(row => row.Name).Where(operation => !operationsList.Contains(operation)).ToList();
-                    if (tempData.Count() > 0)
+                    var newOperations = dal.Search().Distinct().Select(row => row.Name).Where(operation => !operationsList.Contains(operation)).ToList();
+                    if (newOperations.Count() > 0)
                     {
-                        operationsList.AddRange(tempData);
+                        operationsList.AddRange(newOperations);
                         File.WriteAllLines(opFilePath, operationsList, Encoding.Unicode);
                     }
                 }
@@ -112,10 +112,10 @@ namespace DataMover
             catch (Exception ex)
             {
                 errorHandler.HandleError(ex.ToString());
-                Interval = 30000;
+                interval = 30000;
 
             }
-            System.Timers.Timer checkForTime = new System.Timers.Timer(Interval);
+            System.Timers.Timer checkForTime = new System.Timers.Timer(interval);
             checkForTime.Elapsed += new ElapsedEventHandler(checkForTime_Elapsed);
             checkForTime.Enabled = true;
             checkForTime.AutoReset = false;
@@ -182,9 +182,8 @@ namespace DataMover
 
         private IParser GetParser(string compType)
         {
-            string CompName = ComponentName;
             ParserFactory parserFactory = new ParserFactory();
-            return parserFactory.GetParser(compType, CompName);
+            return parserFactory.GetParser(compType, ComponentName);
         }
         private bool MoveDataOnce(string compType, IParser objParser, bool delayedEvents = false)
         {
@@ -228,14 +227,14 @@ namespace DataMover
                     }
                 }
                 bool dirContainsJsonFiles = true;
-                FileInfo FlagFile = null;
+                FileInfo flagFile = null;
                 foreach (string fileName in fileNames)
                 {
 
                     FileInfo fileInfo = new FileInfo(fileName);
                     if (fileInfo.Name == "DeleteFlag.txt")
                     {
-                        FlagFile = fileInfo;
+                        flagFile = fileInfo;
                         continue;
                     }
 
@@ -365,9 +364,9 @@ namespace DataMover
                             timeFile.Delete();
                         }
                         //delete flag file
-                        if (FlagFile != null)
+                        if (flagFile != null)
                         {
-                            FlagFile.Delete();
+                            flagFile.Delete();
                             dirInfo.Delete();
                         }
                     }
