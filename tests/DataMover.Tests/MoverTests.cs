@@ -11,7 +11,7 @@ using Npgsql;
 using ParserInterfaces;
 using Xunit;
 
-// The jobs of ../shared/JOBS.md, against a throwaway PostgreSQL database (PGHOST, PGUSER, PGPASSWORD), real files and Mono's registry
+// What the movers do, against a throwaway PostgreSQL database (PGHOST, PGUSER, PGPASSWORD), real files and Mono's registry
 public class MoverTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "datamover-" + Guid.NewGuid().ToString("N"));
